@@ -74,12 +74,15 @@ namespace KnxUsbRegistryPatcher {
                                     params_key.SetValue("DeviceSelectiveSuspended", 0u, RegistryValueKind.DWord);
                                     params_key.SetValue("EnhancedPowerManagementEnabled", 0u, RegistryValueKind.DWord);
                                     params_key.SetValue("SelectiveSuspendEnabled", 0u, RegistryValueKind.DWord);
+                                    params_key.Close();
                                 }
                             }
+                            devKey.Close();
                         }
                     }
                 }
             }
+            key?.Close();
 
             if (changed) {
                 Console.WriteLine("adaption done.");
