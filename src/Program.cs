@@ -36,14 +36,14 @@ namespace KnxUsbRegistryPatcher {
             // Only the first argument is checked, case-insensitively; any other argument is
             // ignored.
             var verboseOutput = (args != null && args.Length > 0 && 0 == string.Compare(args[0], "-debug", true)); 
-            var windows8VersionUsb = new Version(6, 3, 9600, 0);
-            var thisSystemVersionUsb = new Version(Environment.OSVersion.Version.Major, Environment.OSVersion.Version.Minor, Environment.OSVersion.Version.Build, 0);
+            var windows81Version = new Version(6, 3, 9600, 0);
+            var thisSystemVersion = new Version(Environment.OSVersion.Version.Major, Environment.OSVersion.Version.Minor, Environment.OSVersion.Version.Build, 0);
             // Only an exact match on major, minor and build passes; any other build, older or
             // newer, skips all registry work and falls through to "no adaption required."
-            if (thisSystemVersionUsb != windows8VersionUsb) {
+            if (thisSystemVersion != windows81Version) {
                 isCompatible = false;
                 if(verboseOutput)
-                    Console.WriteLine("Looking for OS Version {0} but found {1}.", windows8VersionUsb, thisSystemVersionUsb);
+                    Console.WriteLine("Looking for OS Version {0} but found {1}.", windows81Version, thisSystemVersion);
             }
 
             bool changed = false;
